@@ -31,11 +31,10 @@ public sealed class OpenAIProblem
 
 	readonly string? _raw;
 
-	/// <summary>The callers spell the message argument both <c>message:</c> and <c>Message:</c>.</summary>
-	public OpenAIProblem(ProblemKind kind, string? message = null, string? Message = null)
+	public OpenAIProblem(ProblemKind kind, string? Message = null)
 	{
 		Kind = kind;
-		_raw = message ?? Message;
+		_raw = Message;
 	}
 
 	public ProblemKind Kind { get; }

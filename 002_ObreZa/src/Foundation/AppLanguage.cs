@@ -10,7 +10,7 @@ public static class AppLanguage
 {
     /// <summary>The supported languages, as (cultureName, displayName). Kept in
     /// this fixed order so the picker is stable across runs.</summary>
-    public static readonly IReadOnlyList<(string Code, string Label)> Languages =
+    public static readonly IReadOnlyList<(string Code, string NativeName)> Languages =
     [
         ("en", "English"),
         ("de", "Deutsch"),

@@ -329,7 +329,7 @@ public sealed class PortalShortcuts : IAsyncDisposable
                     if (signal.Session != _session) return;
                     if (member == "Activated") Activated?.Invoke(signal.Id);
                     else Deactivated?.Invoke(signal.Id);
-                }, null, false).ConfigureAwait(false));
+                }, null, false, ObserverFlags.None).ConfigureAwait(false));
         }
         _watches.Add(await _bus.WatchSignalAsync(Portal, PortalPath, Interface, "ShortcutsChanged",
             static (m, _) => { var r = m.GetBodyReader(); return (Session: r.ReadObjectPathAsString(), Shortcuts: ReadShortcuts(ref r)); },
@@ -342,7 +342,7 @@ public sealed class PortalShortcuts : IAsyncDisposable
                 Bound = signal.Shortcuts;
                 AppTrace.Write("portal: ShortcutsChanged; bound " + Describe(Bound));
                 Changed?.Invoke(Bound);
-            }, null, false).ConfigureAwait(false));
+            }, null, false, ObserverFlags.None).ConfigureAwait(false));
     }
 
     async Task<(uint Code, Results? Results)> RequestAsync(string method, string signature, RequestBody body, TimeSpan? wait = null)
@@ -368,7 +368,7 @@ public sealed class PortalShortcuts : IAsyncDisposable
                 AppTrace.Write("portal: " + method + " answered " + (error is null ? response.Code.ToString() : "unreadably: " + error.Message));
                 if (error is null) answer.TrySetResult(response);
                 else answer.TrySetException(error);
-            }, null, false).ConfigureAwait(false))
+            }, null, false, ObserverFlags.None).ConfigureAwait(false))
         {
             var handle = await Bus.CallAsync(Portal, PortalPath, Interface, method, signature,
                 (ref MessageWriter writer) => body(ref writer, token), static (m, _) => m.GetBodyReader().ReadObjectPathAsString()).ConfigureAwait(false);

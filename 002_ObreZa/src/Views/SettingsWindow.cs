@@ -471,7 +471,7 @@ public static class SettingsWindow
                         ?? await RealtimeTranscriber.CheckAsync(OpenAI.ApiBase, key);
                     status.Text = problem?.Message ?? Strings.Settings_KeyWorks;
                 }
-                catch (Exception error) when (error is not OutOfMemoryException) { status.Text = new OpenAIProblem(ProblemKind.Other, message: error.GetBaseException().Message).Message; }
+                catch (Exception error) when (error is not OutOfMemoryException) { status.Text = new OpenAIProblem(ProblemKind.Other, Message: error.GetBaseException().Message).Message; }
             }
             finally { if (test is not null) test.IsEnabled = true; busy = false; }
         }
