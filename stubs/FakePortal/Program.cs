@@ -1,4 +1,4 @@
-// Stand-in for the desktop's GlobalShortcuts portal (xdg-desktop-portal) on the session bus, written from
+// Stand-in for the desktop's GlobalShortcuts portal (xdg-desktop-portal) on a session bus, written from
 // its caller 002_ObreZa/src/Platform/PortalShortcuts.cs. Requests answer through the Request object's
 // Response signal; binds approve the preferred triggers (--refuse: code 1). Stdin: press <id>, release <id>, quit.
 using Tmds.DBus.Protocol;
@@ -8,11 +8,11 @@ using var bus = new DBusConnection(address);
 await bus.ConnectAsync();
 var portal = new FakePortal(bus, args.Contains("--refuse"));
 bus.AddMethodHandler(portal);
-if (!await bus.TryRequestNameAsync(FakePortal.Name)) { Console.Error.WriteLine(FakePortal.Name + " is owned already"); return 1; }
+if (!await bus.TryRequestNameAsync(FakePortal.Name)) { Console.Error.WriteLine("name taken"); return 1; }
 Console.WriteLine($"serving {FakePortal.Name} on {address}" + (args.Contains("--refuse") ? ", refusing binds" : ""));
-// Console.ReadLine would hold up Console.WriteLine on the bus's threads.
-using var input = new StreamReader(Console.OpenStandardInput());
-while (input.ReadLine() is { } line)
+// Continuations above may run on the bus's reading loop: leave it before blocking on stdin.
+await Task.Yield();
+while (Console.ReadLine() is { } line)
 {
     var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
     if (words is ["quit"]) return 0;
@@ -28,17 +28,15 @@ sealed class FakePortal(DBusConnection bus, bool refuse) : IPathMethodHandler
     const string Root = "/org/freedesktop/portal/desktop";
     const string Shortcuts = "org.freedesktop.portal.GlobalShortcuts";
 
-    // Session handle → what is bound there: id, description, trigger description.
+    // Session handle → its bound shortcuts.
     readonly Dictionary<string, List<(string Id, string, string Trigger)>> _sessions = [];
     string? _last;
     int _tokens;
 
     public string Path => Root;
-    public bool HandlesChildPaths => true; // sessions
+    public bool HandlesChildPaths => true;
 
     public ValueTask HandleMethodAsync(MethodContext context)
-    { try { return H(context); } catch (Exception e) { Console.WriteLine(e); throw; } }
-    ValueTask H(MethodContext context)
     {
         var m = context.Request;
         var (path, iface, member) = (m.PathAsString, m.InterfaceAsString, m.MemberAsString);

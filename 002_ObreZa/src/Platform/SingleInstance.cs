@@ -28,7 +28,7 @@ public sealed class SingleInstance : IPathMethodHandler
         // the name is owned are served. It is removed if the claim fails.
         connection.AddMethodHandler(instance);
         // The well-known bus name is the interface name.
-        if (await connection.TryRequestNameAsync(Interface))
+        if (await connection.TryRequestNameAsync(Interface, RequestNameOptions.None))
             return instance;
         connection.RemoveMethodHandler(ObjectPath);
         return null;

@@ -63,11 +63,10 @@ internal sealed unsafe class X11Shortcuts : IDisposable
 
     public void Dispose()
     {
-        if (_stop) return;
         _stop = true;
-        _reader.Join();
-        // Closing the connection releases its grabs.
-        Xlib.XCloseDisplay(_display);
+        // The reader closes the connection, which releases the grabs; a handler of its events
+        // may dispose too.
+        if (Thread.CurrentThread != _reader) _reader.Join();
     }
 
     static uint Mask(ShortcutModifiers modifiers) =>
@@ -103,5 +102,6 @@ internal sealed unsafe class X11Shortcuts : IDisposable
             }
             Xlib.poll(&poll, 1, 200);
         }
+        Xlib.XCloseDisplay(_display);
     }
 }

@@ -43,7 +43,7 @@ public class X11Tests
         using var shortcuts = X11Shortcuts.Open();
         using var x11 = X11Typing.Open();
         var events = new List<string>();
-        var released = new TaskCompletionSource();
+        var released = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         shortcuts!.Pressed += id => events.Add("+" + id);
         shortcuts.Released += id => { events.Add("-" + id); released.TrySetResult(); };
         Assert.True(shortcuts.Grab(Shortcut.Parse("Ctrl+Super+Space")!, Shortcut.Parse("Shift+A")!));
