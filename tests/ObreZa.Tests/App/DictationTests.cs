@@ -8,9 +8,15 @@ using ObreZa.Platform;
 
 namespace ObreZa.Tests;
 
-public class DictationTests(FakeOpenAIServer server) : IClassFixture<FakeOpenAIServer>
+[Collection("Settings folder")]
+public class DictationTests(FakeOpenAIServer server) : IClassFixture<FakeOpenAIServer>, IDisposable
 {
     static readonly string Folder = Path.Combine(Path.GetTempPath(), $"obreza-dictation-{Environment.ProcessId}");
+
+    public void Dispose()
+    {
+        if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
+    }
 
     static async Task<DictationController> Controller(string? key, Action openKeySettings)
     {
