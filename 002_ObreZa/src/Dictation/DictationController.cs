@@ -157,9 +157,10 @@ internal sealed class DictationController(Action openKeySettings) : IAsyncDispos
             openKeySettings();
             return;
         }
-        X11Typing? typing = null;
+        // One XTest connection for every session: a cancelled session's typing thread may still be
+        // restoring the keyboard on it after Finished.
         ITextOutput? output = _ibus is { Disconnected.IsCompleted: false } ibus ? new IBusOutput(ibus)
-            : Desktop.IsX11 && (typing = X11Typing.Open()) is not null ? new X11Output(typing)
+            : Desktop.IsX11 && (_typing ??= X11Typing.Open()) is { } typing ? new X11Output(typing)
             : null;
         if (output is null)
         {
@@ -170,7 +171,6 @@ internal sealed class DictationController(Action openKeySettings) : IAsyncDispos
         try { source = AudioFile is { } file ? WavFileSource.FromFile(file) : new Microphone(Preferences.Shared.Microphone); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException)
         {
-            typing?.Dispose();
             Warn(error.Message);
             return;
         }
@@ -191,7 +191,6 @@ internal sealed class DictationController(Action openKeySettings) : IAsyncDispos
         session.Finishing += () => { lock (_tracker) { _tracker.Recording = false; _tracker.EscapeDismisses = true; } };
         session.Finished += result => Dispatcher.UIThread.Post(() => End(session, source, result));
         _session = session;
-        _typing = typing;
         lock (_tracker) _tracker.Recording = true;
         session.Start();
         StateChanged?.Invoke();
@@ -204,8 +203,6 @@ internal sealed class DictationController(Action openKeySettings) : IAsyncDispos
         lock (_tracker) { _tracker.Recording = false; _tracker.EscapeDismisses = false; }
         _words?.Close();
         _words = null;
-        _typing?.Dispose();
-        _typing = null;
         StateChanged?.Invoke();
         if (result.Outcome == Outcome.Failed && result.Problem is { } problem) Warn(problem.Message);
         else if (source is Microphone { Failure: { } failure }) Warn(failure);
@@ -218,6 +215,7 @@ internal sealed class DictationController(Action openKeySettings) : IAsyncDispos
         // Awaited without the UI thread, which waits for this at exit.
         _session?.Cancel();
         _grabs?.Dispose();
+        _typing?.Dispose();
         if (Portal is { } portal) await portal.DisposeAsync().ConfigureAwait(false);
         if (_ibus is { } ibus) await ibus.DisposeAsync().ConfigureAwait(false);
     }

@@ -11,15 +11,20 @@ internal static unsafe class Xlib
     public const uint ShiftMask = 1, LockMask = 2, ControlMask = 4, Mod1Mask = 8, Mod2Mask = 16, Mod4Mask = 64;
 
     static readonly Lock s_trap = new();
-    static int s_threads;
+    static bool s_threads;
     static nint s_trapDisplay, s_previous;
     static int s_error;
 
     /// <summary>A connection to $DISPLAY (0 without one); Xlib is made thread-safe before the first.</summary>
     public static nint Open()
     {
-        if (Interlocked.Exchange(ref s_threads, 1) == 0) XInitThreads();
-        return XOpenDisplay(0);
+        lock (s_trap)
+        {
+            if (!s_threads) s_threads = XInitThreads() != 0;
+            // A connect cut short (seen right after the process starts) is tried once more.
+            var display = XOpenDisplay(0);
+            return display != 0 ? display : XOpenDisplay(0);
+        }
     }
 
     /// <summary>Runs <paramref name="requests"/> and syncs; the first X error they caused (0 for

@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(ObreZa.Tests.TestApp))]
+// One at a time: the tests share the program's statics, one X server and Avalonia's UI thread.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ObreZa.Tests;
 
