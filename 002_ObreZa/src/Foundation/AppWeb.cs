@@ -13,7 +13,8 @@ public static class AppWeb
 
     public static string Privacy(string? language = null) => Page(language, AppInstallCount.Product + "/privacy");
 
-    public static string Coffee(string? language = null) => Page(language, "#coffee");
+    public static string Coffee(string? language = null) =>
+        InstallationId.CoffeeAddress(language ?? AppInstallCount.Language).AbsoluteUri;
 
     // No language means the one the app is shown in.
     static string Page(string? language, string path) => new Uri(InstallCounter.Site,

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ObreZa.Core.Shortcuts;
@@ -56,7 +55,7 @@ public sealed class Preferences
         return loaded;
     }
 
-    void Save([CallerMemberName] string name = "")
+    void Save()
     {
         if (_loading) return;
         try
