@@ -75,7 +75,6 @@ internal static unsafe class Xlib
     [DllImport(X11)] public static extern nint XDefaultRootWindow(nint display);
     [DllImport(X11)] public static extern int XConnectionNumber(nint display);
     [DllImport(X11)] public static extern int XSync(nint display, bool discard);
-    [DllImport(X11)] public static extern int XFlush(nint display);
     [DllImport(X11)] public static extern int XFree(nint data);
     [DllImport(X11)] public static extern int XPending(nint display);
     [DllImport(X11)] public static extern int XNextEvent(nint display, nint* xevent);

@@ -45,6 +45,7 @@ public sealed class Updater
     public static void Start(UpdaterOptions options, bool automatic)
     {
         var updater = Shared = new Updater(options);
+        updater.Raise();      // the tray menu takes the updater's item, whatever the setting
         if (!automatic) return;
         void Check() { if (updater.ChecksAutomatically) _ = updater.CheckAsync(); }
         DispatcherTimer.Run(() => { Check(); return true; }, TimeSpan.FromHours(6));

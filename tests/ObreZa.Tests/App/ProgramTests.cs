@@ -1,6 +1,10 @@
+using System.Collections;
+using System.Globalization;
+using System.Text.RegularExpressions;
 using ObreZa.Core.Shortcuts;
 using ObreZa.Foundation;
 using ObreZa.Platform;
+using ObreZa.Resources;
 using ObreZa.Views;
 
 namespace ObreZa.Tests;
@@ -28,6 +32,22 @@ public class ProgramTests
         Assert.Equal(SettingsSection.OpenAI, SettingsWindow.Parse("OPENAI"));
         Assert.Null(SettingsWindow.Parse("nowhere"));
         Assert.Null(SettingsWindow.Parse(null));
+    }
+
+    [Fact]
+    public void EveryLanguageHasItsOwnTableWithEveryKeyAndTheSamePlaceholders()
+    {
+        var neutral = Strings.ResourceManager.GetResourceSet(CultureInfo.InvariantCulture, true, false)!
+            .Cast<DictionaryEntry>().ToDictionary(entry => (string)entry.Key, entry => (string)entry.Value!);
+        foreach (var (code, _) in AppLanguage.Languages.Where(language => language.Code != "en"))
+        {
+            // Without trying parents: the language's own table, not the neutral fallback.
+            var table = Strings.ResourceManager.GetResourceSet(CultureInfo.GetCultureInfo(code), true, false);
+            Assert.True(table is not null, code);
+            foreach (var (key, text) in neutral)
+                Assert.True(table.GetString(key) is { } translated && Placeholders(translated) == Placeholders(text), $"{code} {key}");
+        }
+        static string Placeholders(string text) => string.Join(",", Regex.Matches(text, @"\{\d+\}").Select(m => m.Value).Order());
     }
 
     [Fact]

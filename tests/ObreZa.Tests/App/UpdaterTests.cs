@@ -1,8 +1,14 @@
 using System.Formats.Tar;
 using System.IO.Compression;
 using System.Net;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using BelsaRel.SettingsKit;
 using ObreZa.Foundation;
+using ObreZa.Resources;
 using ObreZa.Shell;
+using TrayIcon = ObreZa.Shell.TrayIcon;
 
 namespace ObreZa.Tests;
 
@@ -47,7 +53,18 @@ public class UpdaterTests
         Directory.Delete(Path.GetDirectoryName(updater.ReadyArchive)!, true);
     }
 
-    [Fact]
+    [AvaloniaFact]
+    public void TheTrayMenuOffersTheCheckFromTheStartWithAutomaticChecksOff()
+    {
+        // As App wires them: the tray is built first, then the updater starts and its changes rebuild the menu.
+        using var tray = new TrayIcon();
+        Updater.Start(new UpdaterOptions("test-product", "obreza-test", () => false, () => false, () => { }), true);
+        Updater.Shared.Changed += tray.Rebuild;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(tray.Menu!.Items.OfType<NativeMenuItem>(), item => item.Header == Strings.Update_MenuCheck);
+    }
+
+    [AvaloniaFact]
     public async Task NothingIsOfferedWhenUpToDateOrTheSiteIsUnreachable()
     {
         // Only the feed may be asked for: a download here would answer 500 and fail the check.
@@ -58,7 +75,9 @@ public class UpdaterTests
 
         var unreachable = Using(_ => throw new HttpRequestException("no route to host"));
         await unreachable.CheckAsync();      // reported in the status, not thrown
-        Assert.Null(unreachable.ReadyArchive);
+        var status = new TextBlock { Text = "Voice" };
+        unreachable.AttachSettings(status, new SettingsButton("", null, SettingsButtonKind.Standard), new SettingsButton("", null, SettingsButtonKind.Standard));
+        Assert.Equal(string.Format(Strings.Update_Failed, "Voice", "no route to host"), status.Text);
     }
 
     [Fact]
