@@ -103,10 +103,11 @@ public static class AppLanguage
             using var gsettings = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
                 "gsettings", "get org.gnome.desktop.input-sources sources")
             { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false });
-            // Waits at most 1.5 s. If gsettings has not exited by then, none of its output is
-            // used.
+            // Waits at most 1.5 s. If gsettings has not exited by then, it is killed and none of
+            // its output is used.
             if (gsettings is not null && gsettings.WaitForExit(1500))
                 languages.AddRange(InputSourceLanguages(gsettings.StandardOutput.ReadToEnd()));
+            else gsettings?.Kill();
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {

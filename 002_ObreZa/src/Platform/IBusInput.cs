@@ -228,8 +228,13 @@ namespace ObreZa.Platform
             bus.AddMethodHandler(new EngineHandler(input));
 
             // The component struct travels wrapped in a variant, hence the "v" signature.
-            await input.CallAsync(BusName, "RegisterComponent",
-                "v", (ref MessageWriter writer) => WriteComponent(ref writer)).ConfigureAwait(false);
+            // A failing registration closes the connection, with its handlers, before it throws.
+            try
+            {
+                await input.CallAsync(BusName, "RegisterComponent",
+                    "v", (ref MessageWriter writer) => WriteComponent(ref writer)).ConfigureAwait(false);
+            }
+            catch (Exception) { bus.Dispose(); throw; }
 
             return input;
         }

@@ -67,8 +67,10 @@ public static class ReducedMotion
                 };
                 using var p = System.Diagnostics.Process.Start(psi);
                 if (p is null) return;
-                // A read that takes over 2s throws, and the catch below keeps the previous value.
+                // A read that takes over 2s throws, the child is killed, and the catch below keeps
+                // the previous value.
                 using var t = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(2));
+                using var kill = t.Token.Register(() => p.Kill());
                 string output = await p.StandardOutput.ReadToEndAsync(t.Token);
                 // Only an answer that DesktopMotion reads as "off" turns reduce-motion on.
                 // Unparsable output gives false.

@@ -77,9 +77,14 @@ public sealed class TrayIcon : IDisposable
 
     void OnAppearanceChanged() => _icon.Icon = MakeIcon();
 
-    static WindowIcon MakeIcon() => SystemAppearance.IsKde
-        ? new WindowIcon(Glyph(SystemAppearance.PanelForeground))
-        : new WindowIcon(AppIcons.Small(SystemAppearance.IsDark, 48));
+    static WindowIcon MakeIcon()
+    {
+        // The icon keeps its own copy of the pixels, so the drawn bitmap is released at once.
+        using Bitmap bitmap = SystemAppearance.IsKde
+            ? Glyph(SystemAppearance.PanelForeground)
+            : AppIcons.Small(SystemAppearance.IsDark, 48);
+        return new WindowIcon(bitmap);
+    }
 
     const string QuotePath =
         "M594 325C640 325 672 337 689 362C708 337 739 325 780 325 " +

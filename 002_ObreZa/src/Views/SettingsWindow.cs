@@ -234,6 +234,10 @@ public static class SettingsWindow
     /// </summary>
     internal static Control? RestartRow { get; private set; }
 
+    // The stored language at the first General build, before any change can be made: the one the
+    // app started with.
+    private static string? s_startedWith;
+
     private static Control GeneralPage(Func<Window?> owner) => Rebuildable(() =>
     {
         Preferences preferences = Preferences.Shared;
@@ -245,17 +249,18 @@ public static class SettingsWindow
             { MessageDialog.Show(owner(), error.Message, "Voice", MessageBoxButton.OK, MessageBoxImage.Warning); }
         });
 
-        // Language at build time. The restart row compares against it, so choosing the starting
-        // language again hides the row.
-        string startedWith = preferences.Language ?? "";
+        // Language the app started with. The restart row compares against it, so it stays across
+        // rebuilds while a change waits for a restart, and choosing the starting language again
+        // hides it.
+        string startedWith = s_startedWith ??= preferences.Language ?? "";
         var languages = new List<(string, string)> { (Strings.Language_System_linux, "") };
         languages.AddRange(AppLanguage.Languages.Select(l => (l.NativeName, l.Code)));
         var restart = SettingsUi.Row(Strings.Language_RestartNote, null,
             SettingsUi.Button(Strings.Language_RestartNow, App.Restart));
         // The row appears only when the chosen language differs from the starting one.
-        restart.IsVisible = false;   // a change takes a restart; the row appears only then
+        restart.IsVisible = (preferences.Language ?? "") != startedWith;
         RestartRow = restart;
-        ComboBox language = Ui.Choice(languages, startedWith, chosen =>
+        ComboBox language = Ui.Choice(languages, preferences.Language ?? "", chosen =>
         {
             // "" is the system entry and is stored as null.
             preferences.Language = chosen.Length > 0 ? chosen : null;

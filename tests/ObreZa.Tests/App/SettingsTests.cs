@@ -61,4 +61,33 @@ public class SettingsTests
         }
         finally { TrayIcon.SetHostForTests(true); SettingsWindow.ResetForTests(); }
     }
+
+    [Fact]
+    public async Task AGsettingsThatNeverAnswersIsKilled()
+    {
+        // A gsettings first on PATH that notes its pid and hangs.
+        var folder = Directory.CreateTempSubdirectory("obreza-gsettings").FullName;
+        var pids = Path.Combine(folder, "pids");
+        var script = Path.Combine(folder, "gsettings");
+        File.WriteAllText(script, $"#!/bin/sh\necho $$ >> {pids}\nexec sleep 60\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
+        try
+        {
+            // The keyboard languages wait 1.5 s; the reduce-motion read runs in the background, at
+            // most every 5 s, and gives up after 2 s.
+            _ = AppLanguage.UserLanguages().ToList();
+            for (var i = 0; i < 100 && File.ReadAllLines(pids).Length < 2; i++)
+            {
+                _ = ReducedMotion.IsOn;
+                await Task.Delay(100);
+            }
+            await Task.Delay(3000);
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        var started = File.ReadAllLines(pids);
+        Assert.Equal(2, started.Length);
+        Assert.DoesNotContain(started, pid => Directory.Exists("/proc/" + pid));
+    }
 }
