@@ -252,15 +252,16 @@ public static class SettingsWindow
         // Language the app started with. The restart row compares against it, so it stays across
         // rebuilds while a change waits for a restart, and choosing the starting language again
         // hides it.
-        string startedWith = s_startedWith ??= preferences.Language ?? "";
+        string stored = preferences.Language ?? "";
+        string startedWith = s_startedWith ??= stored;
         var languages = new List<(string, string)> { (Strings.Language_System_linux, "") };
         languages.AddRange(AppLanguage.Languages.Select(l => (l.NativeName, l.Code)));
         var restart = SettingsUi.Row(Strings.Language_RestartNote, null,
             SettingsUi.Button(Strings.Language_RestartNow, App.Restart));
         // The row appears only when the chosen language differs from the starting one.
-        restart.IsVisible = (preferences.Language ?? "") != startedWith;
+        restart.IsVisible = stored != startedWith;
         RestartRow = restart;
-        ComboBox language = Ui.Choice(languages, preferences.Language ?? "", chosen =>
+        ComboBox language = Ui.Choice(languages, stored, chosen =>
         {
             // "" is the system entry and is stored as null.
             preferences.Language = chosen.Length > 0 ? chosen : null;

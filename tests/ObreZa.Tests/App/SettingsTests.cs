@@ -77,7 +77,7 @@ public class SettingsTests
         {
             // The keyboard languages wait 1.5 s; the reduce-motion read runs in the background, at
             // most every 5 s, and gives up after 2 s.
-            _ = AppLanguage.UserLanguages().ToList();
+            _ = AppLanguage.UserLanguages();
             for (var i = 0; i < 100 && File.ReadAllLines(pids).Length < 2; i++)
             {
                 _ = ReducedMotion.IsOn;
