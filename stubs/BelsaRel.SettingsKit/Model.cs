@@ -1,5 +1,5 @@
 // Stand-in for the maker's own settings kit (BelsaRel.SettingsKit), which no registry serves:
-// written from its callers in 002_ObreZa/src/Views/SettingsWindow.cs. The data the kit is given.
+// written from its callers in ObreZa/src/Views/SettingsWindow.cs. The data the kit is given.
 using Avalonia.Controls;
 using Avalonia.Media;
 

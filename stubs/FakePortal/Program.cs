@@ -1,5 +1,5 @@
 // Stand-in for the desktop's GlobalShortcuts portal (xdg-desktop-portal) on a session bus, written from
-// its caller 002_ObreZa/src/Platform/PortalShortcuts.cs. Requests answer through the Request object's
+// its caller ObreZa/src/Platform/PortalShortcuts.cs. Requests answer through the Request object's
 // Response signal; binds approve the preferred triggers (--refuse: code 1). Stdin: press <id>, release <id>, quit.
 using Tmds.DBus.Protocol;
 
