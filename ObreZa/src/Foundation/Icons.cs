@@ -13,19 +13,18 @@ namespace ObreZa.Foundation;
 public static class Icons
 {
     /// <summary>
-    /// String forms of the two font URIs. The FontFamily properties below repeat these strings, so
-    /// change both together.
+    /// String forms of the two font URIs, which the FontFamily properties below are made from.
     /// </summary>
     public const string RegularFontUri = "avares://ObreZa/Assets/Fonts#FluentSystemIcons-Regular";
     public const string FilledFontUri = "avares://ObreZa/Assets/Fonts#FluentSystemIcons-Filled";
 
     /// <summary>The fonts the Regular and Filled codepoints render in.</summary>
-    public static FontFamily Regular { get; } = new("avares://ObreZa/Assets/Fonts#FluentSystemIcons-Regular");
+    public static FontFamily Regular { get; } = new(RegularFontUri);
     /// <summary>
     /// Same font as FilledFontUri. Filled codepoints drawn in Regular show whatever that font has
     /// there.
     /// </summary>
-    public static FontFamily FilledFont { get; } = new("avares://ObreZa/Assets/Fonts#FluentSystemIcons-Filled");
+    public static FontFamily FilledFont { get; } = new(FilledFontUri);
 
     // Codepoints of the bundled fonts.
     public const string SelectObject = "\uF698"; // SelectObject_24_Regular.svg

@@ -8,5 +8,5 @@ namespace ObreZa.Platform;
 internal sealed record IBusField(string EnginePath, int Generation, uint Purpose, uint Hints, string Client, (int X,int Y,int Width,int Height)? Caret = null)
 {
     /// <summary>Secret-input purposes.</summary>
-    public bool IsSecret => Purpose is 8 or 9; // PASSWORD, PIN
+    public bool IsSecret => Purpose is IBusInput.PurposePassword or IBusInput.PurposePin;
 }

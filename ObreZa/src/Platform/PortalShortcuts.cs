@@ -40,7 +40,7 @@ public sealed class PortalShortcuts : IAsyncDisposable
 
     /// <summary>Both shortcuts are bound with triggers: the one case where the portal alone is trustworthy.</summary>
     public bool BothBound =>
-        Bound.Count(b => b.Id is "dictate" or "translate" && b.Trigger is not null) == 2;
+        Bound.Count(b => b.Id is Shortcut.DictateId or Shortcut.TranslateId && b.Trigger is not null) == 2;
 
     private PortalShortcuts(DBusConnection bus) => _bus = bus;
 
@@ -103,8 +103,8 @@ public sealed class PortalShortcuts : IAsyncDisposable
         {
             w.WriteObjectPath(_session);
             var shortcuts = w.WriteArrayStart(DBusType.Struct);
-            // The ids "dictate" and "translate" must match the ones BothBound counts.
-            foreach (var (id, label, shortcut) in new[] { ("dictate", dictateLabel, dictate), ("translate", translateLabel, translate) })
+            // The ids must match the ones BothBound counts.
+            foreach (var (id, label, shortcut) in new[] { (Shortcut.DictateId, dictateLabel, dictate), (Shortcut.TranslateId, translateLabel, translate) })
             {
                 w.WriteStructureStart();
                 w.WriteString(id);

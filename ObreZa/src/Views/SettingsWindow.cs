@@ -188,11 +188,11 @@ public static class SettingsWindow
     private static BelsaRel.SettingsKit.SettingsIcon Glyph(SettingsSection section) =>
         BelsaRel.SettingsKit.SettingsIcon.Glyph(section switch
         {
-            SettingsSection.General => "\uF6AA",
-            SettingsSection.Translate => "\uF834",
-            SettingsSection.OpenAI => "\uF4B7",
-            SettingsSection.Privacy => "\uE790",
-            _ => "\uF4A4",
+            SettingsSection.General => Icons.Settings,
+            SettingsSection.Translate => Icons.Translate,
+            SettingsSection.OpenAI => Icons.Key,
+            SettingsSection.Privacy => Icons.LockClosed,
+            _ => Icons.Info,
         }, Icons.Regular);
 
     private static Control Build(SettingsSection section, SettingsContext context, Func<Window?> owner) => section switch
@@ -333,8 +333,8 @@ public static class SettingsWindow
             case ShortcutWay.Portal:
                 // The desktop holds the keys and may rebind them under the menu's back — hence a button.
                 bound = Controller!.Portal?.Bound ?? [];
-                rows.Add(SettingsUi.Row(Strings.Settings_DictateKeys, null, SettingsUi.Value(Shown("dictate"))));
-                rows.Add(SettingsUi.Row(Strings.Settings_TranslateKeys, null, SettingsUi.Value(Shown("translate"))));
+                rows.Add(SettingsUi.Row(Strings.Settings_DictateKeys, null, SettingsUi.Value(Shown(Shortcut.DictateId))));
+                rows.Add(SettingsUi.Row(Strings.Settings_TranslateKeys, null, SettingsUi.Value(Shown(Shortcut.TranslateId))));
                 rows.Add(SettingsUi.Row(null, null, SettingsUi.Button(Strings.Settings_ShortcutsSetUp_linux,
                     () => Controller!.BindAsync())));
                 note.Add(Strings.Settings_ShortcutsDesktop_linux);
@@ -361,8 +361,8 @@ public static class SettingsWindow
         return SettingsUi.Group(Strings.Settings_SectionShortcuts, rows, note.ToArray());
     }
 
-    internal static readonly string[] DictateChoices = ["Ctrl+Super+Space", "Ctrl+Alt+Space", "Ctrl+Super+D", "F9"];
-    internal static readonly string[] TranslateChoices = ["Ctrl+Shift+Super+Space", "Ctrl+Alt+Shift+Space", "Ctrl+Super+T", "F10"];
+    internal static readonly string[] DictateChoices = [Shortcut.DefaultDictate, "Ctrl+Alt+Space", "Ctrl+Super+D", "F9"];
+    internal static readonly string[] TranslateChoices = [Shortcut.DefaultTranslate, "Ctrl+Alt+Shift+Space", "Ctrl+Super+T", "F10"];
 
     // Spelled as one keyboard would show it; remembered as the string xkbcommon reads back ("Super+").
     private static ComboBox ShortcutChoice(string[] choices, string current, Action<string> changed)
