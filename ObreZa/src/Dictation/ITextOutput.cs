@@ -1,5 +1,3 @@
-using ObreZa.Platform;
-
 namespace ObreZa.Dictation;
 
 /// <summary>

@@ -13,7 +13,7 @@ internal sealed class X11Output : ITextOutput
     {
         var window = _x11.Focus();
         // An id of 1 or less gives no target, so Type answers NoField.
-        return window <= 1 ? null : (object)window;
+        return window <= 1 ? null : window;
     }
     public bool ModifiersDown() => _x11.ModifiersDown();
     public TypeResult Type(object? target, string text)

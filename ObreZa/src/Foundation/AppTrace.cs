@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using ObreZa.Resources;
 
 namespace ObreZa.Foundation;
 

@@ -1,3 +1,5 @@
+using ObreZa.Core.Shortcuts;
+
 namespace ObreZa.Platform;
 
 public sealed record BoundShortcut(string Id, string Description)
@@ -5,5 +7,5 @@ public sealed record BoundShortcut(string Id, string Description)
     /// <summary>
     /// Parsed from Description on every read, so nothing is cached.
     /// </summary>
-    public ObreZa.Core.Shortcuts.Shortcut Trigger => ObreZa.Core.Shortcuts.Shortcut.FromDescription(Description);
+    public Shortcut? Trigger => Shortcut.FromDescription(Description);
 }

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using ObreZa.Foundation;
 using Tmds.DBus.Protocol;
 
 namespace ObreZa.Platform
@@ -16,16 +17,12 @@ namespace ObreZa.Platform
         /// Called with keyval, keycode and state for every ProcessKeyEvent. Returning true consumes
         /// the key. An exception counts as false and is traced.
         /// </summary>
-        public Func<uint, uint, uint, bool>? KeyFilter
-        {
-            get;
-            set => field = value;
-            }
+        public Func<uint, uint, uint, bool>? KeyFilter { get; set; }
 
         /// <summary>
         /// Every use goes through ?.Invoke, so leaving this unset only drops the messages.
         /// </summary>
-        public Action<string> Trace { get; set => field = value; }
+        public Action<string>? Trace { get; set; }
 
         /// <summary>
         /// Completes when the bus connection ends. Until ConnectOnPoolAsync sets it, it is already
@@ -101,7 +98,7 @@ namespace ObreZa.Platform
             public (int X, int Y, int W, int H)? Caret;
         }
         /// <summary>Raised when the caret of the focused field moves.</summary>
-        public Action? CaretMoved { get; set => field = value; }
+        public Action? CaretMoved { get; set; }
 
         IBusInput(DBusConnection bus, string? address)
         {
@@ -341,10 +338,10 @@ namespace ObreZa.Platform
         /// Records the engine to give back should this run end during a dictation, or clears
         /// it with null once it has been given back.
         /// </summary>
-        public Action<string?>? Remember { get; set => field = value; }
+        public Action<string?>? Remember { get; set; }
 
         /// <summary>The engine recorded through <see cref="Remember"/>, if any.</summary>
-        public Func<string?>? Remembered { get; set => field = value; }
+        public Func<string?>? Remembered { get; set; }
 
         /// <summary>
         /// Returns true only when it actually set an engine.
@@ -483,7 +480,7 @@ namespace ObreZa.Platform
             w.WriteString("IBusComponent");
             w.WriteDictionaryEnd(w.WriteDictionaryStart());
             // Eight strings in the order given in the comment above: name through textdomain.
-            foreach (var s in new[] { ComponentName, "ObreZa", ObreZa.Foundation.AppInfo.Version, "GPL-3.0-or-later", "Sam Carter", "https://dictation.example/voice", "", "" })
+            foreach (var s in new[] { ComponentName, "ObreZa", AppInfo.Version, "GPL-3.0-or-later", "Sam Carter", "https://dictation.example/voice", "", "" })
                 w.WriteString(s);
             w.WriteArrayEnd(w.WriteArrayStart(DBusType.Variant));        // observed paths
             // The engines array holds exactly one variant, our engine description.
@@ -497,7 +494,7 @@ namespace ObreZa.Platform
             foreach (var s in new[] { EngineName, "Voice", "Types what ObreZa heard", "other", "GPL-3.0-or-later", "Sam Carter", "", "default" })
                 w.WriteString(s);
             w.WriteUInt32(0);                                            // rank
-            foreach (var s in new[] { "", "", "", "", "", ObreZa.Foundation.AppInfo.Version, "", "" })
+            foreach (var s in new[] { "", "", "", "", "", AppInfo.Version, "", "" })
                 w.WriteString(s);
             w.WriteArrayEnd(engines);
         }

@@ -2,7 +2,6 @@ using Avalonia.Automation;
 using BelsaRel.SettingsKit;
 using Avalonia.Controls;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;

@@ -1,4 +1,3 @@
-using ObreZa.Foundation;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
@@ -23,7 +22,7 @@ internal sealed class Table<T> : DockPanel where T : class
         _columns = columns;
         // The header goes through the same Cells as every row, so its column definitions match
         // theirs exactly.
-        var header = Cells(columns.Select(c => (Control)HeaderCell(c.Header)).ToList());
+        var header = Cells(columns.Select(c => HeaderCell(c.Header)).ToList());
         header.Margin = new Thickness(9, 0, 9, 4);
         var rule = new Border { Height = 1 };
         Palette.Brush(rule, Border.BackgroundProperty, "DividerStrokeColorDefaultBrush");
