@@ -115,9 +115,9 @@ public sealed class TrayIcon : IDisposable
         // With no State, both flags read false.
         var (dictating, translating) = State?.Invoke() ?? (false, false);
         // Nothing the menu shows has changed, so it is not republished.
-        var versionKey = $"{dictating}|{translating}|{ReviewWindow.IsSent}|{Updater.Shared?.MenuTitle}";
-        if (versionKey == _lastMenuKey) return;
-        _lastMenuKey = versionKey;
+        var menuKey = $"{dictating}|{translating}|{ReviewWindow.IsSent}|{Updater.Shared?.MenuTitle}";
+        if (menuKey == _lastMenuKey) return;
+        _lastMenuKey = menuKey;
 
         // The icon is also redrawn here, but only when the key changed.
         _icon.Icon = MakeIcon();
@@ -132,8 +132,8 @@ public sealed class TrayIcon : IDisposable
         if (Updater.Shared is { } updater)
             menu.Items.Add(Item(updater.MenuTitle, updater.CheckFromMenu));
         menu.Items.Add(Item(Strings.About_WhatsNew, () => FileManager.Open(AppWeb.WhatsNew()), enabled: true));
-            menu.Items.Add(Item(ReviewWindow.CommandTitle, ReviewWindow.ShowSingle, enabled: !ReviewWindow.IsSent));
-            menu.Items.Add(Item(Strings.Idea_Suggest,
+        menu.Items.Add(Item(ReviewWindow.CommandTitle, ReviewWindow.ShowSingle, enabled: !ReviewWindow.IsSent));
+        menu.Items.Add(Item(Strings.Idea_Suggest,
             () => FileManager.Open(AppInstallCount.IdeaAddress.OriginalString)));
         menu.Items.Add(Item(Strings.Settings_BuyCoffee, () => FileManager.Open(AppWeb.Coffee()), enabled: true));
         menu.Items.Add(Item(Strings.Tray_About, () => SettingsWindow.ShowSingle(SettingsSection.About)));

@@ -378,7 +378,7 @@ public static class SettingsWindow
         });
     }
 
-    // The mock-up's version row: the live figure, a check for it, and a button that appears when
+    // The version row: the live figure, a check for it, and a button that appears when
     // one is ready. The kit's plain text row carries none of those three things.
     private static Control UpdateStatusRow()
     {
@@ -509,7 +509,7 @@ public static class SettingsWindow
                 Strings.Settings_PayNote));
     }
 
-    // The mock-up's Privacy page: what is sent, what is kept, and the installation count with
+    // The Privacy page: what is sent, what is kept, and the installation count with
     // this machine's identifier, so a reader can match the server's answer to any count they have.
     private static Control PrivacyPage()
     {
